@@ -63,9 +63,9 @@ namespace PrinoLor
         /// <summary>Default severity of the burn that goes with a fresh brand.</summary>
         public const float FreshBurnSeverity = 10f;
 
-        public static bool IsBranded(Pawn pawn) => pawn?.health?.hediffSet != null && pawn.health.hediffSet.HasHediff(SolvitroDefOf.PrinoLor_SlaveBrand);
+        public static bool IsBranded(this Pawn pawn) => pawn?.health?.hediffSet != null && pawn.health.hediffSet.HasHediff(SolvitroDefOf.PrinoLor_SlaveBrand);
 
-        public static HediffComp_BrandOwner BrandOf(Pawn pawn)
+        public static HediffComp_BrandOwner BrandOf(this Pawn pawn)
         {
             Hediff hediff = pawn?.health?.hediffSet?.GetFirstHediffOfDef(SolvitroDefOf.PrinoLor_SlaveBrand);
             return hediff?.TryGetComp<HediffComp_BrandOwner>();
@@ -108,7 +108,7 @@ namespace PrinoLor
         }
 
         /// <summary>Adds the burn that goes with the brand to the pawn's core part.</summary>
-        public static void AddFreshBurn(Pawn pawn, float severity = FreshBurnSeverity)
+        public static void AddFreshBurn(this Pawn pawn, float severity = FreshBurnSeverity)
         {
             HediffDef burn = DamageDefOf.Burn?.hediff;
             BodyPartRecord part = pawn.RaceProps?.body?.corePart;

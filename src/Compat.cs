@@ -63,7 +63,7 @@ public static class Compat
 		return false;
 	}
 
-	public static void VictimPrefix(Pawn victim, out SlaveHarm.Frame __state) => __state = SlaveHarm.Push(victim, expanded: false);
+	public static void VictimPrefix(Pawn victim, out SlaveHarm.Frame __state) => __state = SlaveHarm.Push(victim, forceProtected: false);
 
 	/// <summary>
 	/// Pushes a frame only for the first protected corpse; with none, __state stays null for the
@@ -80,7 +80,7 @@ public static class Compat
 		{
 			if (thing is Corpse corpse && SlaveHarm.IsProtected(corpse.InnerPawn))
 			{
-				__state = SlaveHarm.Push(corpse.InnerPawn, expanded: true);
+				__state = SlaveHarm.Push(corpse.InnerPawn, forceProtected: true);
 				return;
 			}
 		}

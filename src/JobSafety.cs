@@ -13,9 +13,9 @@ public static class Frame_SurgeryFail
 {
     public static void Prefix(Pawn patient, out SlaveHarm.Frame __state)
     {
-        // pauseJob is false here, unlike the sale patch, so the surgery's job is not paused while
-        // the frame is open.
-        __state = SlaveHarm.Push(patient, pauseJob: false);
+        // forceProtected is false here, unlike the sale patch, so only a patient who is protected
+        // himself has the frame protect him.
+        __state = SlaveHarm.Push(patient, forceProtected: false);
     }
 
     /// <summary>
@@ -49,7 +49,7 @@ public static class Frame_SoldSlave
         {
             if (thing is Pawn sold && SlaveHarm.IsProtected(sold))
             {
-                __state = SlaveHarm.Push(sold, pauseJob: true);
+                __state = SlaveHarm.Push(sold, forceProtected: true);
                 return;
             }
         }
@@ -134,7 +134,7 @@ public static class Frame_HistoryEvent
                 && Frame_GiftArrived.soldInGift.Count > 0
             )
             {
-                __state = SlaveHarm.Push(Frame_GiftArrived.soldInGift.Dequeue(), pauseJob: false);
+                __state = SlaveHarm.Push(Frame_GiftArrived.soldInGift.Dequeue(), forceProtected: false);
                 return;
             }
             // Victim is looked up first, then a corpse subject, and for blinding and scarification
@@ -160,7 +160,7 @@ public static class Frame_HistoryEvent
             }
             if (victim != null && victim.RaceProps != null && victim.RaceProps.Humanlike)
             {
-                __state = SlaveHarm.Push(victim, pauseJob: false);
+                __state = SlaveHarm.Push(victim, forceProtected: false);
             }
         }
         catch (Exception err)

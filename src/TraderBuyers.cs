@@ -12,7 +12,7 @@ namespace PrinoLor
     public static class TraderBuyers
     {
         public const string HospitalityGuestKind = "Guest";
-        public const string HospitalityPackageId = "exampleauthor.Hospitality";
+        public const string HospitalityPackageId = "Orion.Hospitality";
 
         private static readonly AccessTools.FieldRef<StockGenerator_Slaves, bool> respectPopulationIntent = BindRespectPopulationIntent();
         private static readonly Dictionary<StockGenerator_Slaves, bool> originalRespect = new Dictionary<StockGenerator_Slaves, bool>();
@@ -134,7 +134,7 @@ namespace PrinoLor
         }
 
         public static SettingNotes Notes => notes ?? (notes =
-            FindNotes(Compat.IsActive("examplemodder.EverybodyBuysSlaves"), Compat.IsActive(HospitalityPackageId))).Value;
+            FindNotes(Compat.IsActive(Compat.EverybodyBuysSlaves), Compat.IsActive(HospitalityPackageId))).Value;
 
         public static SettingNotes FindNotes(bool everybodyBuysActive, bool hospitalityActive)
         {
@@ -176,7 +176,7 @@ namespace PrinoLor
         public static bool TraderRefusesCaptive(Pawn pawn, ITrader trader)
         {
             var s = PrinoLorMod.Settings;
-            if (s == null || s.antiSlaveryTraders != AntiSlaveryTraders.On || !ModsConfig.IdeologyActive) return false;
+            if (s == null || s.antiSlaveryTraders != PrinoLorSettings.AntiSlaveryRefuse || !ModsConfig.IdeologyActive) return false;
             if (pawn == null || trader == null || pawn.RaceProps == null || !pawn.RaceProps.Humanlike) return false;
             if (!pawn.IsSlaveOfColony && !pawn.IsPrisonerOfColony) return false;
             var faction = trader.Faction;
@@ -245,7 +245,7 @@ namespace PrinoLor
         {
             // The refusal only ever turns true into false. It never makes an item tradeable that
             // the game had already refused.
-            if (!__result || PrinoLorMod.Settings == null || PrinoLorMod.Settings.antiSlaveryTraders != AntiSlaveryTraders.On) return;
+            if (!__result || PrinoLorMod.Settings == null || PrinoLorMod.Settings.antiSlaveryTraders != PrinoLorSettings.AntiSlaveryRefuse) return;
             // Gifts are not trades, so captives may still be given to factions that reject
             // slavery.
             if (RimWorld.TradeSession.giftMode) return;
@@ -275,7 +275,7 @@ namespace PrinoLor
         public static void Postfix(Transferable trad, ITrader trader, Rect rect, ref float curX, float __state)
         {
             var s = PrinoLorMod.Settings;
-            if (s == null || s.antiSlaveryTraders != AntiSlaveryTraders.On) return;
+            if (s == null || s.antiSlaveryTraders != PrinoLorSettings.AntiSlaveryRefuse) return;
             var cell = WillNotTradeRect(rect);
             var badge = new Rect(curX, (rect.height - CaptiveIconWidth) / 2f, CaptiveIconWidth, CaptiveIconWidth);
             // The badge only counts when the original method moved curX by exactly one icon width,
