@@ -56,6 +56,9 @@ public static class TestGame
         Log.Lines.Clear();
         Rand.Seed = 1;
         Recipe_Surgery.FailChance = 0f;
+        PawnGenerator.RedressChance = 0f;
+        StorytellerUtilityPopulation.PopulationIntent = 1f;
+        TradeSession.Close();
         new Game();
         Map map = new Map();
         Current.Game.maps.Add(map);
@@ -65,7 +68,9 @@ public static class TestGame
 
     public static Faction AddFaction(string name, TechLevel tech = TechLevel.Industrial)
     {
-        Faction faction = new Faction { def = new FactionDef { defName = name, techLevel = tech }, Name = name };
+        FactionDef def = new FactionDef { defName = name, techLevel = tech };
+        DefDatabase<FactionDef>.Add(def);
+        Faction faction = new Faction { def = def, Name = name };
         Current.Game.factionManager.Add(faction);
         return faction;
     }

@@ -184,9 +184,17 @@ namespace Verse
 
         public void SetFaction(Faction newFaction, Pawn recruiter = null) => factionInt = newFaction;
 
-        /// <summary>Leaves the map for the world. A colony slave who leaves on his own is free again, of the faction he was taken from.</summary>
+        /// <summary>Leaves the map for the world, joining his faction's caravan when allowed. A colony slave who leaves on his own
+        /// is free again, of the faction he was taken from.</summary>
         public void ExitMap(bool allowedToJoinOrCreateCaravan = false)
         {
+            if (allowedToJoinOrCreateCaravan)
+            {
+                Caravan caravan = Current.Game.caravans.FirstOrDefault(c => c.Faction == Faction);
+                if (caravan == null) Current.Game.caravans.Add(caravan = new Caravan { faction = Faction });
+                caravan.AddPawn(this);
+                return;
+            }
             if (IsSlaveOfColony && !CaravanUtility.IsCaravanMember(this) && !QuestUtility.IsQuestLodger(this) && !ThingOwnerUtility.AnyParentIs<ActiveTransporterInfo>(this))
             {
                 Faction origin = SlaveFaction;
