@@ -331,12 +331,11 @@ namespace RimWorld.Planet
         {
             foreach (Pawn pawn in transporters.SelectMany(t => t.innerContainer).OfType<Pawn>().ToList())
             {
-                bool sold = pawn.RaceProps.Humanlike && pawn.HomeFaction != settlement.Faction;
+                if (pawn.RaceProps.Humanlike && pawn.HomeFaction != settlement.Faction) Find.HistoryEventsManager.RecordEvent(new HistoryEvent(HistoryEventDefOf.SoldSlave));
                 pawn.holdingOwner = null;
                 pawn.guest.SetNoGuestStatus();
                 pawn.SetFaction(settlement.Faction);
                 settlement.stock.Add(pawn);
-                if (sold) Find.HistoryEventsManager.RecordEvent(new HistoryEvent(HistoryEventDefOf.SoldSlave));
             }
         }
     }
