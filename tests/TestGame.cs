@@ -50,7 +50,7 @@ public static class TestGame
         _ = Content;
         ModsConfig.IdeologyActive = true;
         PrinoLorSettings defaults = new PrinoLorSettings();
-        foreach (var field in typeof(PrinoLorSettings).GetFields().Where(f => !f.IsStatic && !f.IsLiteral))
+        foreach (var field in typeof(PrinoLorSettings).GetFields().Where(f => f.DeclaringType == typeof(PrinoLorSettings) && !f.IsStatic && !f.IsLiteral))
             field.SetValue(PrinoLorMod.Settings, field.GetValue(defaults));
         Messages.Shown.Clear();
         Log.Lines.Clear();
