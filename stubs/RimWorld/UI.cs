@@ -276,13 +276,13 @@ namespace RimWorld
 
     public class ITab_Pawn_Visitor : ITab
     {
-        /// <summary>The tab of the selected captive: his status, and for a slave his price listing.</summary>
+        /// <summary>The tab of the selected captive: his status and his price as a slave.</summary>
         public void FillTab(Rect rect)
         {
             Listing_Standard listing = new Listing_Standard();
             listing.Begin(rect);
             listing.Label(SelPawn.IsSlave ? "Slave" : SelPawn.IsPrisoner ? "Prisoner" : "Guest");
-            if (SelPawn.IsSlave) DoSlavePriceListing(listing);
+            if (SelPawn.IsSlave || SelPawn.IsPrisoner) DoSlavePriceListing(listing);
             listing.End();
         }
 
