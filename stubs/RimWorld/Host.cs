@@ -49,6 +49,14 @@ namespace Verse
             return content;
         }
 
+        /// <summary>The player makes another mod active: the stand-ins of the other mods (OtherMods) are loaded with it.</summary>
+        public static void LoadOtherMod(string packageId, string name)
+        {
+            ModLister.SetActive(packageId, true, name);
+            Assembly others = Assembly.Load(new AssemblyName("OtherMods"));
+            if (!GenTypes.Assemblies.Contains(others)) GenTypes.Assemblies.Add(others);
+        }
+
         /// <summary>The program may already hold the assembly (as a test does); else it is loaded from the folder.</summary>
         private static Assembly LoadAssembly(string file)
         {
