@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Hospitality.Utilities;
 using PrinoLor;
 using RimWorld;
@@ -19,10 +20,13 @@ public class CompatTests
         (Siblings.CastesId, "Solvitro Castes"), (Siblings.ZonesId, "Solvitro Zones"),
     };
 
+    /// <summary>The game starts before anything touches the other mods' types, which would load their assembly early.</summary>
     [Fact]
-    public void OtherModsAreHookedAndLinkedWhileActive()
+    public void OtherModsAreHookedAndLinkedWhileActive() => HookedAndLinked(TestGame.Start());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void HookedAndLinked(Map map)
     {
-        Map map = TestGame.Start();
         Pawn colonist = TestGame.Colonist(map), kind = TestGame.Spawn(map, "Kind", Faction.OfPlayer);
         kind.story.traits.GainTrait(new Trait { def = TraitDefOf.Kind });
         Pawn corpseOf = TestGame.Slave(map, "Dead", null);
