@@ -131,17 +131,10 @@ namespace Verse
 
         public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
 
-        public static float Range(float min, float max) => min + Value * (max - min);
     }
 
     public static class GenCollection
     {
-        public static T RandomElement<T>(this IEnumerable<T> source)
-        {
-            List<T> list = source.ToList();
-            return list[Rand.Range(0, list.Count)];
-        }
-
         public static T RandomElementWithFallback<T>(this IEnumerable<T> source, T fallback = default)
         {
             List<T> list = source.ToList();

@@ -70,8 +70,6 @@ namespace Verse
         public virtual string LabelShort => def?.label ?? "thing";
         public float MarketValue => def.marketValue;
 
-        public void SetFactionDirect(Faction faction) => factionInt = faction;
-
         public virtual void SpawnSetup(Map map, IntVec3 cell)
         {
             mapIndexOrState = map;
@@ -137,7 +135,7 @@ namespace Verse
     }
 
     [Flags]
-    public enum WorkTags { None = 0, Violent = 1, Caring = 2 }
+    public enum WorkTags { None = 0, Violent = 1 }
 
     public class Pawn : ThingWithComps
     {
@@ -457,8 +455,6 @@ namespace Verse
 
     public class HediffCompProperties_Infecter : HediffCompProperties
     {
-        public float infectionChance = 0.3f;
-
         public HediffCompProperties_Infecter() => compClass = typeof(HediffComp_Infecter);
     }
 

@@ -36,10 +36,9 @@ namespace RimWorld
     public struct ThoughtState
     {
         public bool Active { get; private set; }
-        public int StageIndex { get; private set; }
 
         public static ThoughtState Inactive => new ThoughtState();
-        public static ThoughtState ActiveAtStage(int stageIndex) => new ThoughtState { Active = true, StageIndex = stageIndex };
+        public static ThoughtState ActiveAtStage(int stageIndex) => new ThoughtState { Active = true };
     }
 
     public abstract class ThoughtWorker

@@ -22,7 +22,6 @@ namespace RimWorld
 
     public class Ideo
     {
-        public string name;
         /// <summary>Whether the ideo's precepts allow slavery.</summary>
         public bool approvesOfSlavery = true;
     }
