@@ -45,6 +45,10 @@ public class SlaveHarmTests
         Assert.Single(Memories(ordinary));
 
         PrinoLorMod.Settings.suppressSlaveHarmMood = true;
+        Pawn branded = TestGame.Spawn(map, "Branded", TestGame.AddFaction("Pirates"));
+        BrandUtility.Brand(branded, Faction.OfPlayer);
+        ThoughtUtility.GiveThoughtsForPawnExecuted(branded, kind, PawnExecutionKind.GenericBrutal);
+        Assert.Single(Memories(ordinary));
         ThoughtUtility.GiveThoughtsForPawnExecuted(TestGame.Spawn(map, "Free", Faction.OfPlayer), kind, PawnExecutionKind.GenericBrutal);
         Assert.Equal(2, Memories(ordinary).Count);
     }

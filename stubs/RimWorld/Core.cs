@@ -100,11 +100,7 @@ namespace Verse
         public static readonly List<(LogLevel level, string text)> Lines = new List<(LogLevel, string)>();
         private static readonly HashSet<int> usedKeys = new HashSet<int>();
 
-        private static void Add(LogLevel level, string text)
-        {
-            Lines.Add((level, text));
-            Console.Error.WriteLine(level + ": " + text);
-        }
+        private static void Add(LogLevel level, string text) => Lines.Add((level, text));
 
         public static void Message(string text) => Add(LogLevel.Message, text);
         public static void Warning(string text) => Add(LogLevel.Warning, text);
