@@ -53,7 +53,7 @@ public class BrandTests
         BrandUtility.Brand(slave, Faction.OfPlayer);
 
         Assert.Equal(unbranded * 0.8f, worker.GetValue(req), 5);
-        Assert.EndsWith("\n   Slave brand: x80%", worker.GetExplanationUnfinalized(req, ToStringNumberSense.Absolute));
+        Assert.Contains("\n   Slave brand: x80%\n", worker.GetExplanationFull(req, ToStringNumberSense.Absolute, worker.GetValue(req)));
         Assert.EndsWith("\n   Slave brand: x80%", worker.GetExplanationForTooltip(req));
         Assert.DoesNotContain("brand", unbrandedTip);
     }

@@ -3,7 +3,6 @@ using System.Linq;
 using PrinoLor;
 using RimWorld;
 using Verse;
-using Verse.AI.Group;
 using Xunit;
 
 namespace PrinoLor.Tests;
@@ -66,7 +65,7 @@ public class TraderStockTests
         kept.PostGeneratedForTrader(Kind("Slaver"), 0, slavers);
         Assert.Equal(JoinStatus.JoinAsSlave, stubborn.guest.joinStatus);
         stubborn.guest.recruitable = true;
-        LordMaker.MakeNewLord(slavers, new LordJob_TradeWithColony(slavers, map.Center), map, new[] { stubborn, kept });
+        IncidentWorker_TraderCaravanArrival.TryExecute(map, slavers, new List<Pawn> { stubborn, kept });
         Assert.Equal(JoinStatus.JoinAsColonist, stubborn.guest.joinStatus);
         Assert.Equal(JoinStatus.JoinAsSlave, kept.guest.joinStatus);
     }

@@ -554,9 +554,12 @@ namespace RimWorld
         public virtual string GetExplanationUnfinalized(StatRequest req, ToStringNumberSense numberSense) =>
             "Base value: " + GetValueUnfinalized(req).ToString("0.##");
 
-        /// <summary>The stat's tooltip in the inspect pane: the explanation and the final value.</summary>
-        public virtual string GetExplanationForTooltip(StatRequest req) =>
-            GetExplanationUnfinalized(req, ToStringNumberSense.Absolute) + "\n\nFinal value: " + GetValue(req).ToString("0.##");
+        /// <summary>The stats report's explanation: how the value was reached, and the final value.</summary>
+        public string GetExplanationFull(StatRequest req, ToStringNumberSense numberSense, float value) =>
+            GetExplanationUnfinalized(req, numberSense) + "\n\nFinal value: " + value.ToString("0.##");
+
+        /// <summary>The stat's tooltip in the inspect pane.</summary>
+        public virtual string GetExplanationForTooltip(StatRequest req) => GetExplanationFull(req, ToStringNumberSense.Absolute, GetValue(req));
     }
 
     /// <summary>How fast a slave's suppression falls: the stat's base value for a slave, none for anyone else.</summary>

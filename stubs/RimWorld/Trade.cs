@@ -117,10 +117,9 @@ namespace RimWorld
 
     public static class IncidentWorker_TraderCaravanArrival
     {
-        /// <summary>A trader caravan of the faction walks in from the map's edge with its stock, under a lord that trades with the colony.</summary>
-        public static Lord TryExecute(Map map, Faction faction, TraderKindDef traderKind)
+        /// <summary>A trader caravan's people walk in from the map's edge, under a lord that trades with the colony.</summary>
+        public static Lord TryExecute(Map map, Faction faction, List<Pawn> pawns)
         {
-            List<Pawn> pawns = ThingSetMaker_TraderStock.Generate(traderKind, 0, faction).OfType<Pawn>().ToList();
             CellFinder.TryFindRandomEdgeCellWith(c => c.Standable(map), map, CellFinder.EdgeRoadChance_Friendly, out IntVec3 cell);
             foreach (Pawn pawn in pawns) GenPlace.TryPlaceThing(pawn, cell, map, ThingPlaceMode.Near);
             return LordMaker.MakeNewLord(faction, new LordJob_TradeWithColony(faction, map.Center), map, pawns);
