@@ -21,6 +21,14 @@ namespace Verse
 
         public virtual void ResolveReferences() { }
 
+        /// <summary>A def's worker of its worker class, handed its def.</summary>
+        protected static W NewWorker<W>(Type workerClass, Action<W> bind)
+        {
+            W worker = (W)Activator.CreateInstance(workerClass);
+            bind(worker);
+            return worker;
+        }
+
         public override string ToString() => defName;
     }
 

@@ -33,7 +33,7 @@ namespace Verse
             LanguageDatabase.LoadKeyed(Path.Combine(folder, "Languages", "English", "Keyed"));
             string assemblies = Path.Combine(folder, "Assemblies");
             if (Directory.Exists(assemblies))
-                foreach (string file in Directory.GetFiles(assemblies, "*.dll").Where(f => !Path.GetFileName(f).StartsWith("0Harmony")))
+                foreach (string file in Directory.GetFiles(assemblies, "*.dll"))
                     content.assemblies.Add(LoadAssembly(file));
             GenTypes.Assemblies.AddRange(content.assemblies.Except(GenTypes.Assemblies));
             List<Type> types = content.assemblies.SelectMany(a => a.GetTypes()).ToList();

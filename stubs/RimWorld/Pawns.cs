@@ -522,14 +522,7 @@ namespace RimWorld
         public float maxValue = 9999999f;
         private StatWorker worker;
 
-        public StatWorker Worker => worker ??= MakeWorker();
-
-        private StatWorker MakeWorker()
-        {
-            StatWorker w = (StatWorker)Activator.CreateInstance(workerClass);
-            w.stat = this;
-            return w;
-        }
+        public StatWorker Worker => worker ??= NewWorker<StatWorker>(workerClass, w => w.stat = this);
     }
 
     public enum ToStringNumberSense { Absolute, Offset, Factor }

@@ -23,14 +23,7 @@ namespace RimWorld
         public List<ThoughtStage> stages = new List<ThoughtStage>();
         private ThoughtWorker worker;
 
-        public ThoughtWorker Worker => worker ??= MakeWorker();
-
-        private ThoughtWorker MakeWorker()
-        {
-            ThoughtWorker w = (ThoughtWorker)Activator.CreateInstance(workerClass);
-            w.def = this;
-            return w;
-        }
+        public ThoughtWorker Worker => worker ??= NewWorker<ThoughtWorker>(workerClass, w => w.def = this);
     }
 
     public struct ThoughtState
@@ -326,14 +319,7 @@ namespace RimWorld
         public List<ThingDefCountClass> products = new List<ThingDefCountClass>();
         private RecipeWorker worker;
 
-        public RecipeWorker Worker => worker ??= MakeWorker();
-
-        private RecipeWorker MakeWorker()
-        {
-            RecipeWorker w = (RecipeWorker)Activator.CreateInstance(workerClass);
-            w.recipe = this;
-            return w;
-        }
+        public RecipeWorker Worker => worker ??= NewWorker<RecipeWorker>(workerClass, w => w.recipe = this);
     }
 
     public class Bill
