@@ -51,11 +51,12 @@ public static class RunawayDelivery
         }
 
         // The finder must still exist and be friendly; otherwise his own
-        // faction or any non-hostile one takes over.
+        // faction, if it still exists and is not defeated, or any non-hostile one takes over.
         List<Faction> living = Find.FactionManager.AllFactionsListForReading;
         Faction finder = r.finder;
         if (finder == null || !living.Contains(finder) || finder.HostileTo(Faction.OfPlayer) || finder.defeated)
-            finder = settled != null && !settled.IsPlayer && !settled.Hidden ? settled : Find.FactionManager.RandomNonHostileFaction();
+            finder = settled != null && !settled.IsPlayer && !settled.Hidden && !settled.defeated && living.Contains(settled)
+                ? settled : Find.FactionManager.RandomNonHostileFaction();
         if (finder == null)
             return DeliveryResult.Cancel;
 

@@ -91,6 +91,16 @@ public class RunawayTests
         Days(1);
         Assert.True(ann.Spawned);
         Assert.Contains((finder == first ? second : first).Name, Find.LetterStack.letters.Last().text);
+
+        // His own faction found him, and is defeated before he is due.
+        Faction third = TestGame.AddFaction("Third");
+        Pawn bob = Runaway(map, "Bob", third, Faction.OfPlayer);
+        bob.ExitMap();
+        Assert.Contains("Third", Messages.Shown.Last().text);
+        third.defeated = true;
+        Days(1);
+        Assert.True(bob.Spawned);
+        Assert.DoesNotContain("Third", Find.LetterStack.letters.Last().text);
     }
 
     [Fact]
