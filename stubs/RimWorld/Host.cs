@@ -148,7 +148,7 @@ namespace Verse
             StatDefOf.SlaveSuppressionFallRate = Add(new StatDef { defName = "SlaveSuppressionFallRate", label = "suppression fall rate", workerClass = typeof(StatWorker_SuppressionFallRate), defaultBaseValue = 0.2f });
             StatDefOf.TradePriceImprovement = Add(new StatDef { defName = "TradePriceImprovement", label = "trade price improvement", maxValue = 0.35f });
             DamageDefOf.Burn = Add(new DamageDef { defName = "Burn", label = "burn",
-                hediff = Add(new HediffDef { defName = "Burn", label = "burn", comps = new List<HediffCompProperties> { new HediffCompProperties_Infecter() } }) });
+                hediff = Add(new HediffDef { defName = "Burn", label = "burn", hediffClass = typeof(HediffWithComps), comps = new List<HediffCompProperties> { new HediffCompProperties_Infecter() } }) });
             DamageDefOf.SurgicalCut = Add(new DamageDef { defName = "SurgicalCut", label = "surgical cut", hediff = Add(new HediffDef { defName = "SurgicalCut", label = "surgical cut" }) });
             TraitDefOf.Kind = Add(new TraitDef { defName = "Kind", label = "kind" });
             SlaveInteractionModeDefOf.Suppress = Add(new SlaveInteractionModeDef { defName = "Suppress", label = "suppress" });

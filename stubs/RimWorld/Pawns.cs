@@ -334,7 +334,7 @@ namespace Verse
 
     public class HediffDef : Def
     {
-        public Type hediffClass = typeof(HediffWithComps);
+        public Type hediffClass = typeof(Hediff);
         public List<HediffCompProperties> comps;
         public List<HediffStage> stages;
         public bool isBad = true;

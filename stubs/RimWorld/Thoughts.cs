@@ -316,6 +316,7 @@ namespace RimWorld
         public Type workerClass = typeof(RecipeWorker);
         public HediffDef addsHediff;
         public List<ThingDef> recipeUsers;
+        public bool targetsBodyPart = true;
         public List<ThingDefCountClass> products = new List<ThingDefCountClass>();
         private RecipeWorker worker;
 
