@@ -53,7 +53,7 @@ public class BrandTests
         BrandUtility.Brand(slave, Faction.OfPlayer);
 
         Assert.Equal(unbranded * 0.8f, worker.GetValue(req), 5);
-        Assert.Contains("\n   Slave brand: x80%\n", worker.GetExplanationFull(req, ToStringNumberSense.Absolute, worker.GetValue(req)));
+        Assert.Equal("Slave base rate: 0.2\n   Slave brand: x80%\n\nFinal value: 0.16", worker.GetExplanationFull(req, ToStringNumberSense.Absolute, worker.GetValue(req)));
         Assert.EndsWith("\n   Slave brand: x80%", worker.GetExplanationForTooltip(req));
         Assert.DoesNotContain("brand", unbrandedTip);
     }

@@ -63,6 +63,9 @@ public class RunawayTests
         Faction outlanders = TestGame.AddFaction("Outlanders");
         Settings(3);
         Pawn ann = Runaway(map, "Ann", outlanders, Faction.OfPlayer);
+        ThingDef gun = new ThingDef { defName = "Gun", label = "gun" };
+        DefDatabase<ThingDef>.Add(gun);
+        ann.equipment.AddEquipment(new ThingWithComps { def = gun });
         ann.ExitMap();
         Days(1);
         string save = Path.GetTempFileName();
@@ -70,12 +73,14 @@ public class RunawayTests
         Game game = GameDataSaveLoader.LoadGame(save);
         Pawn loaded = game.worldPawns.AllPawnsAlive.Single(p => p.LabelShort == "Ann");
         Assert.True(GameComponent_SolvitroRunaways.IsPending(loaded));
+        Assert.Contains(loaded, game.worldPawns.ForcefullyKeptPawns);
         Days(1.9f);
         Assert.False(loaded.Spawned);
         Days(0.1f);
         Assert.True(loaded.Spawned && loaded.IsSlaveOfColony);
         Assert.Same(game.maps[0], loaded.Map);
         Assert.True(System.Math.Abs(loaded.Position.x - game.maps[0].Center.x) <= 1 && System.Math.Abs(loaded.Position.z - game.maps[0].Center.z) <= 1);
+        Assert.Contains(game.maps[0].things, t => t.def == gun);
     }
 
     [Fact]

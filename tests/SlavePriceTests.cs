@@ -10,9 +10,10 @@ namespace PrinoLor.Tests;
 public class SlavePriceTests
 {
     /// <summary>Prices in a new trade with a slaver whose stock holds a slave and a colonist joiner, the colony selling its slave Bob.</summary>
-    private static (float slave, float colonist, float bobSells) Prices(Map map, TradeCurrency currency = TradeCurrency.Silver)
+    private static (float slave, float colonist, float bobSells) Prices(Map map, TradeCurrency currency = TradeCurrency.Silver, PriceType price = PriceType.Normal)
     {
-        Settlement settlement = new Settlement { faction = TestGame.AddFaction("Slavers"), currency = currency, traderKind = new TraderKindDef { stockGenerators = { new StockGenerator_BuySlaves() } } };
+        Settlement settlement = new Settlement { faction = TestGame.AddFaction("Slavers"), currency = currency,
+            traderKind = new TraderKindDef { stockGenerators = { new StockGenerator_BuySlaves { price = price } } } };
         settlement.stock.Add(PawnGenerator.GeneratePawn(PawnKindDefOf.Slave, null));
         settlement.stock.Add(PawnGenerator.GeneratePawn(PawnKindDefOf.Colonist, null));
         Pawn bob = map.mapPawns.AllPawns.FirstOrDefault(p => p.LabelShort == "Bob") ?? TestGame.Slave(map, "Bob", null);
@@ -38,6 +39,8 @@ public class SlavePriceTests
         Map map = TestGame.Start();
         PrinoLorMod.Settings.slaveSellFactor = 1f;
         Assert.Equal(992f, Prices(map).bobSells);
+        // A cheap trader lowers the cap: 992.25 at Normal, by 0.7.
+        Assert.Equal(694f, Prices(map, price: PriceType.Cheap).bobSells);
         Assert.Equal(1050f, Prices(map, TradeCurrency.Favor).bobSells, 2);
         PrinoLorMod.Settings.slaveBuyFactor = 0.3f;
         Assert.Equal(496f, Prices(map).bobSells);

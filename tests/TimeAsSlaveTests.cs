@@ -52,6 +52,10 @@ public class TimeAsSlaveTests
         Pawn loaded = game.maps[0].mapPawns.AllPawns.Single(p => p.LabelShort == "Ann");
         Assert.Equal(counter.TicksOf(ann), GameComponent_TimeAsSlave.Instance.TicksOf(loaded));
         Assert.Equal(2, GameComponent_TimeAsSlave.Instance.TrackedPawns.Count);
+        Pawn beaLoaded = game.worldPawns.AllPawnsAlive.Single(p => p.LabelShort == "Bea");
+        int beaTicks = GameComponent_TimeAsSlave.Instance.TicksOf(beaLoaded);
+        Ticks(250);
+        Assert.Equal(beaTicks + 250, GameComponent_TimeAsSlave.Instance.TicksOf(beaLoaded));
     }
 
     [Fact]

@@ -443,6 +443,7 @@ namespace Verse
             Scribe_Deep.Look(ref factionManager, "factionManager");
             Scribe_Collections.Look(ref maps, "maps", LookMode.Deep);
             Scribe_Deep.Look(ref worldPawns, "worldPawns");
+            Scribe_Collections.Look(ref caravans, "caravans", LookMode.Deep);
             foreach (GameComponent component in components) Scribe.ExposeInto(component, component.GetType().Name);
         }
     }

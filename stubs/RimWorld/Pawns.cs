@@ -225,6 +225,7 @@ namespace Verse
             Scribe_Values.Look(ref name, "name");
             Scribe_Deep.Look(ref health, "healthTracker", this);
             Scribe_Deep.Look(ref guest, "guest", this);
+            Scribe_Deep.Look(ref equipment, "equipment");
             Scribe_Values.Look(ref ageTracker.ageBiologicalYears, "age");
         }
     }
@@ -237,13 +238,14 @@ namespace Verse
         public bool Adult => ageBiologicalYears >= 18;
     }
 
-    public class Pawn_EquipmentTracker
+    public class Pawn_EquipmentTracker : IExposable
     {
-        private readonly List<ThingWithComps> equipment = new List<ThingWithComps>();
+        private List<ThingWithComps> equipment = new List<ThingWithComps>();
 
         public List<ThingWithComps> AllEquipmentListForReading => equipment;
         public void AddEquipment(ThingWithComps eq) => equipment.Add(eq);
         public void Remove(ThingWithComps eq) => equipment.Remove(eq);
+        public void ExposeData() => Scribe_Collections.Look(ref equipment, "equipment", LookMode.Deep);
     }
 
     public class Pawn_ApparelTracker
@@ -558,11 +560,13 @@ namespace RimWorld
     /// <summary>How fast a slave's suppression falls: the stat's base value for a slave, none for anyone else.</summary>
     public class StatWorker_SuppressionFallRate : StatWorker
     {
-        public override float GetValueUnfinalized(StatRequest req, bool applyPostProcess = true) =>
-            req.Thing is Pawn pawn && pawn.IsSlave ? base.GetValueUnfinalized(req, applyPostProcess) : 0f;
+        public override float GetValueUnfinalized(StatRequest req, bool applyPostProcess = true) => BaseRate(req);
 
+        private float BaseRate(StatRequest req) => req.Thing is Pawn pawn && pawn.IsSlave ? base.GetValueUnfinalized(req) : 0f;
+
+        /// <summary>The base rate before any factor, then the factors' lines.</summary>
         public override string GetExplanationUnfinalized(StatRequest req, ToStringNumberSense numberSense) =>
-            "Slave base rate: " + GetValueUnfinalized(req).ToString("0.##");
+            "Slave base rate: " + BaseRate(req).ToString("0.##");
 
         public override string GetExplanationForTooltip(StatRequest req) =>
             "Suppression falls by " + GetValueUnfinalized(req).ToString("0.##") + " a day.";

@@ -42,6 +42,9 @@ namespace RimWorld
         /// <summary>The trader takes what one of his stock generators handles.</summary>
         public bool WillTrade(ThingDef td) => stockGenerators.Any(g => g.HandlesThingDef(td));
 
+        /// <summary>The price of the stock generator that handles the thing, Normal when none does.</summary>
+        public PriceType PriceTypeFor(ThingDef thingDef, TradeAction action) => stockGenerators.FirstOrDefault(g => g.HandlesThingDef(thingDef))?.price ?? PriceType.Normal;
+
         public override void ResolveReferences()
         {
             foreach (StockGenerator g in stockGenerators) g.ResolveReferences(this);
@@ -51,6 +54,7 @@ namespace RimWorld
     public abstract class StockGenerator
     {
         public TraderKindDef trader;
+        public PriceType price = PriceType.Normal;
 
         public virtual void ResolveReferences(TraderKindDef trader) => this.trader = trader;
 
@@ -179,7 +183,8 @@ namespace RimWorld
         {
             if (pricePlayerBuy > 0f) return;
             Pawn pawn = AnyThing as Pawn;
-            priceFactorBuy_TraderPriceType = priceFactorSell_TraderPriceType = PriceType.Normal.PriceMultiplier();
+            priceFactorBuy_TraderPriceType = TradeSession.trader.TraderKind.PriceTypeFor(AnyThing.def, TradeAction.PlayerBuys).PriceMultiplier();
+            priceFactorSell_TraderPriceType = TradeSession.trader.TraderKind.PriceTypeFor(AnyThing.def, TradeAction.PlayerSells).PriceMultiplier();
             priceFactorBuy_JoinAs = pawn?.guest?.joinStatus == JoinStatus.JoinAsSlave ? 0.6f : 1f;
             priceFactorSell_HumanPawn = pawn != null && pawn.RaceProps.Humanlike ? 0.6f : 1f;
             priceGain_PlayerNegotiator = TradeSession.playerNegotiator.GetStatValue(StatDefOf.TradePriceImprovement);

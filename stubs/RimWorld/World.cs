@@ -283,7 +283,7 @@ namespace RimWorld.Planet
 
         public void ExposeData()
         {
-            kept = ForcefullyKeptPawns.ToList();
+            if (Scribe.mode == LoadSaveMode.Saving) kept = ForcefullyKeptPawns.ToList();
             Scribe_Collections.Look(ref pawns, "pawns", LookMode.Deep);
             Scribe_Collections.Look(ref kept, "forcefullyKept", LookMode.Reference);
             if (Scribe.mode == LoadSaveMode.PostLoadInit) ForcefullyKeptPawns = new HashSet<Pawn>(kept ?? new List<Pawn>());
@@ -295,10 +295,10 @@ namespace RimWorld.Planet
         public static bool IsWorldPawn(this Pawn pawn) => Find.WorldPawns.Contains(pawn);
     }
 
-    public class Caravan : IThingHolder
+    public class Caravan : IThingHolder, IExposable
     {
         public Faction faction;
-        public readonly List<Pawn> pawns = new List<Pawn>();
+        public List<Pawn> pawns = new List<Pawn>();
 
         public Faction Faction => faction;
         public List<Pawn> PawnsListForReading => pawns;
@@ -324,6 +324,14 @@ namespace RimWorld.Planet
             foreach (Pawn pawn in pawns) pawn.holdingOwner = null;
             pawns.Clear();
             Current.Game.caravans.Remove(this);
+        }
+
+        /// <summary>Its pawns are world pawns, saved there; after the load each is held by his caravan again.</summary>
+        public void ExposeData()
+        {
+            Scribe_References.Look(ref faction, "faction");
+            Scribe_Collections.Look(ref pawns, "pawns", LookMode.Reference);
+            if (Scribe.mode == LoadSaveMode.PostLoadInit) foreach (Pawn pawn in pawns) pawn.holdingOwner = this;
         }
     }
 
