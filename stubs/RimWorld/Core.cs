@@ -155,8 +155,6 @@ namespace Verse
 
         public static implicit operator NamedArgument(string s) => new NamedArgument(s, null);
         public static implicit operator NamedArgument(int i) => new NamedArgument(i, null);
-        public static implicit operator NamedArgument(float f) => new NamedArgument(f, null);
-        public static implicit operator NamedArgument(TaggedString s) => new NamedArgument(s.RawText, null);
 
         /// <summary>How the argument reads in text: a thing by its short label, a faction by its name.</summary>
         public override string ToString() => arg is Thing t ? t.LabelShort : arg is Faction f ? f.Name : Convert.ToString(arg, CultureInfo.InvariantCulture);
@@ -179,9 +177,7 @@ namespace Verse
 
         public static implicit operator string(TaggedString s) => s.RawText;
         public static implicit operator TaggedString(string s) => new TaggedString(s);
-        public static TaggedString operator +(TaggedString a, string b) => new TaggedString(a.RawText + b);
         public static TaggedString operator +(string a, TaggedString b) => new TaggedString(a + b.RawText);
-        public static TaggedString operator +(TaggedString a, TaggedString b) => new TaggedString(a.RawText + b.RawText);
 
         public override string ToString() => RawText;
     }
@@ -263,8 +259,6 @@ namespace Verse
     {
         public string name;
         public string packageId;
-
-        public string PackageId => packageId;
     }
 
     public static class ModLister

@@ -155,7 +155,6 @@ namespace Verse
             SlaveInteractionModeDefOf.Emancipate = Add(new SlaveInteractionModeDef { defName = "Emancipate", label = "emancipate" });
             SlaveInteractionModeDefOf.Execute = Add(new SlaveInteractionModeDef { defName = "Execute", label = "execute" });
             SlaveInteractionModeDefOf.Imprison = Add(new SlaveInteractionModeDef { defName = "Imprison", label = "imprison" });
-            SlaveInteractionModeDefOf.NoInteraction = Add(new SlaveInteractionModeDef { defName = "NoInteraction", label = "no interaction" });
             ThoughtDefOf.KnowColonistExecuted = Thought("KnowColonistExecuted", "colonist executed", -5f);
             ThoughtDefOf.KnowColonistOrganHarvested = Thought("KnowColonistOrganHarvested", "colonist's organ harvested", -4f);
             ThoughtDefOf.KnowColonistDied = Thought("KnowColonistDied", "colonist died", -3f);
@@ -194,7 +193,7 @@ namespace RimWorld
     public static class StatDefOf { public static StatDef SlaveSuppressionFallRate, TradePriceImprovement; }
     public static class DamageDefOf { public static DamageDef Burn, SurgicalCut; }
     public static class TraitDefOf { public static TraitDef Kind; }
-    public static class SlaveInteractionModeDefOf { public static SlaveInteractionModeDef NoInteraction, Suppress, Emancipate, Execute, Imprison; }
+    public static class SlaveInteractionModeDefOf { public static SlaveInteractionModeDef Suppress, Emancipate, Execute, Imprison; }
     public static class HistoryEventDefOf { public static HistoryEventDef SoldSlave, GotBlinded, GotScarified; }
     public static class LetterDefOf { public static LetterDef NegativeEvent, PositiveEvent; }
     public static class MessageTypeDefOf { public static MessageTypeDef NeutralEvent, NegativeEvent, RejectInput; }

@@ -16,8 +16,6 @@ namespace Verse
         public RaceProperties race;
         public float marketValue = 1f;
         public List<StatModifier> statBases = new List<StatModifier>();
-
-        public List<RecipeDef> AllRecipes => DefDatabase<RecipeDef>.AllDefsListForReading.Where(r => r.recipeUsers != null && r.recipeUsers.Contains(this)).ToList();
     }
 
     public class RaceProperties
@@ -282,7 +280,7 @@ namespace Verse
         public Pawn_HealthTracker(Pawn pawn)
         {
             this.pawn = pawn;
-            hediffSet = new HediffSet(pawn);
+            hediffSet = new HediffSet();
         }
 
         public void AddHediff(Hediff hediff, BodyPartRecord part = null)
@@ -318,10 +316,7 @@ namespace Verse
 
     public class HediffSet
     {
-        public Pawn pawn;
         public List<Hediff> hediffs = new List<Hediff>();
-
-        public HediffSet(Pawn pawn) { this.pawn = pawn; }
 
         public bool HasHediff(HediffDef def) => hediffs.Any(h => h.def == def);
         public Hediff GetFirstHediffOfDef(HediffDef def) => hediffs.FirstOrDefault(h => h.def == def);
@@ -413,7 +408,6 @@ namespace Verse
             foreach (HediffCompProperties props in def.comps ?? new List<HediffCompProperties>())
             {
                 HediffComp comp = (HediffComp)Activator.CreateInstance(props.compClass);
-                comp.props = props;
                 comp.parent = this;
                 comps.Add(comp);
             }
@@ -446,9 +440,7 @@ namespace Verse
     public class HediffComp
     {
         public HediffWithComps parent;
-        public HediffCompProperties props;
 
-        public Pawn Pawn => parent.pawn;
         public virtual string CompLabelInBracketsExtra => null;
         public virtual string CompTipStringExtra => null;
         public virtual void CompExposeData() { }
@@ -472,13 +464,11 @@ namespace Verse
     public struct DamageInfo
     {
         public DamageDef Def { get; }
-        public float Amount { get; }
         public Thing Instigator { get; }
 
         public DamageInfo(DamageDef def, float amount, Thing instigator = null)
         {
             Def = def;
-            Amount = amount;
             Instigator = instigator;
         }
     }
@@ -495,8 +485,6 @@ namespace Verse
         public bool Equals(IntVec3 o) => x == o.x && z == o.z;
         public override bool Equals(object o) => o is IntVec3 c && Equals(c);
         public override int GetHashCode() => x * 397 ^ z;
-        public static bool operator ==(IntVec3 a, IntVec3 b) => a.Equals(b);
-        public static bool operator !=(IntVec3 a, IntVec3 b) => !a.Equals(b);
         public override string ToString() => "(" + x + ", " + z + ")";
 
         public static IntVec3 FromString(string s)

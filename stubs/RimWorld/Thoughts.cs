@@ -53,7 +53,6 @@ namespace RimWorld
     public abstract class Thought
     {
         public ThoughtDef def;
-        public Pawn pawn;
 
         public virtual int CurStageIndex => 0;
         public ThoughtStage CurStage => def.stages.Count > CurStageIndex ? def.stages[CurStageIndex] : null;
@@ -85,7 +84,6 @@ namespace RimWorld
 
         public void TryGainMemory(Thought_Memory newThought, Pawn otherPawn = null)
         {
-            newThought.pawn = pawn;
             newThought.otherPawn = otherPawn;
             Memories.Add(newThought);
         }
@@ -155,7 +153,6 @@ namespace RimWorld
         public IndividualThoughtToAdd(ThoughtDef def, Pawn addTo, Pawn otherPawn)
         {
             thought = ThoughtMaker.MakeThought(def);
-            thought.pawn = addTo;
             this.addTo = addTo;
             this.otherPawn = otherPawn;
         }
@@ -264,12 +261,9 @@ namespace RimWorld
 
     public class HistoryEventsManager
     {
-        public readonly List<HistoryEvent> events = new List<HistoryEvent>();
-
-        /// <summary>Keeps the event and hands each colonist its memory, about the pawn it names.</summary>
+        /// <summary>Hands each colonist the event's memory, about the pawn it names.</summary>
         public void RecordEvent(HistoryEvent historyEvent, bool canApplySelfTookThoughts = true)
         {
-            events.Add(historyEvent);
             if (historyEvent.def.thought == null) return;
             Pawn about = historyEvent.args.TryGetArg(HistoryEventArgsNames.Victim, out Pawn victim) ? victim
                 : historyEvent.args.TryGetArg(HistoryEventArgsNames.Subject, out Corpse corpse) ? corpse.InnerPawn
@@ -305,19 +299,12 @@ namespace RimWorld
         }
     }
 
-    public class ThingDefCountClass
-    {
-        public ThingDef thingDef;
-        public int count = 1;
-    }
-
     public class RecipeDef : Def
     {
         public Type workerClass = typeof(RecipeWorker);
         public HediffDef addsHediff;
         public List<ThingDef> recipeUsers;
         public bool targetsBodyPart = true;
-        public List<ThingDefCountClass> products = new List<ThingDefCountClass>();
         private RecipeWorker worker;
 
         public RecipeWorker Worker => worker ??= NewWorker<RecipeWorker>(workerClass, w => w.recipe = this);
@@ -395,7 +382,7 @@ namespace Verse
 
     public static class GenRecipe
     {
-        /// <summary>The recipe's products. Working a humanlike corpse weighs on the worker and on the colony.</summary>
+        /// <summary>Working a humanlike corpse weighs on the worker and on the colony. The stand-in's recipes name no products.</summary>
         public static IEnumerable<Thing> MakeRecipeProducts(RecipeDef recipeDef, Pawn worker, List<Thing> ingredients, Thing dominantIngredient)
         {
             foreach (Corpse corpse in ingredients.OfType<Corpse>().Where(c => c.InnerPawn.RaceProps.Humanlike))
@@ -404,10 +391,7 @@ namespace Verse
                 foreach (Pawn pawn in ThoughtUtility.ColonyPawns.Where(p => p != worker))
                     pawn.needs.mood.thoughts.memories.TryGainMemory(ThoughtDefOf.KnowButcheredHumanlikeCorpse, corpse.InnerPawn);
             }
-            List<Thing> products = new List<Thing>();
-            foreach (ThingDefCountClass product in recipeDef.products)
-                for (int i = 0; i < product.count; i++) products.Add(new ThingWithComps { def = product.thingDef });
-            return products;
+            return Enumerable.Empty<Thing>();
         }
     }
 }

@@ -107,17 +107,7 @@ namespace RimWorld
         }
     }
 
-    public class LordJob_TradeWithColony : LordJob
-    {
-        public Faction faction;
-        public IntVec3 chillSpot;
-
-        public LordJob_TradeWithColony(Faction faction, IntVec3 chillSpot)
-        {
-            this.faction = faction;
-            this.chillSpot = chillSpot;
-        }
-    }
+    public class LordJob_TradeWithColony : LordJob { }
 
     public static class IncidentWorker_TraderCaravanArrival
     {
@@ -126,7 +116,7 @@ namespace RimWorld
         {
             CellFinder.TryFindRandomEdgeCellWith(c => c.Standable(map), map, CellFinder.EdgeRoadChance_Friendly, out IntVec3 cell);
             foreach (Pawn pawn in pawns) GenPlace.TryPlaceThing(pawn, cell, map, ThingPlaceMode.Near);
-            return LordMaker.MakeNewLord(faction, new LordJob_TradeWithColony(faction, map.Center), map, pawns);
+            return LordMaker.MakeNewLord(faction, new LordJob_TradeWithColony(), map, pawns);
         }
     }
 
@@ -353,15 +343,13 @@ namespace Verse.AI.Group
 
     public class Lord
     {
-        public Faction faction;
         public LordJob LordJob;
-        public Map Map;
         public List<Pawn> ownedPawns = new List<Pawn>();
     }
 
     public static class LordMaker
     {
         public static Lord MakeNewLord(Faction faction, LordJob lordJob, Map map, IEnumerable<Pawn> startingPawns = null) =>
-            new Lord { faction = faction, LordJob = lordJob, Map = map, ownedPawns = startingPawns?.ToList() ?? new List<Pawn>() };
+            new Lord { LordJob = lordJob, ownedPawns = startingPawns?.ToList() ?? new List<Pawn>() };
     }
 }

@@ -91,8 +91,6 @@ namespace Verse
         public int uniqueId;
 
         public TipSignal(string text, int uniqueId) { this.text = text; this.uniqueId = uniqueId; }
-
-        public static implicit operator TipSignal(string text) => new TipSignal(text, 0);
     }
 
     public static class TooltipHandler

@@ -26,7 +26,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMax => x + width;
-        public float yMax => y + height;
         public float yMin
         {
             get => y;

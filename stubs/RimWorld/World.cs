@@ -345,7 +345,7 @@ namespace RimWorld.Planet
         public IThingHolder ParentHolder => null;
     }
 
-    public class Settlement : ITrader, IThingHolder
+    public class Settlement : ITrader
     {
         public Faction faction;
         public TraderKindDef traderKind;
@@ -356,7 +356,6 @@ namespace RimWorld.Planet
         public TraderKindDef TraderKind => traderKind;
         public TradeCurrency TradeCurrency => currency;
         public IEnumerable<Thing> Goods => stock;
-        public IThingHolder ParentHolder => null;
     }
 }
 
