@@ -38,7 +38,7 @@ namespace PrinoLor
             base.CompExposeData();
             // A faction no longer in the world is dropped before the reference is saved or resolved,
             // while the name above still names where the mark came from
-            if (Scribe.mode == LoadSaveMode.LoadingVars && owner != null && !Find.FactionManager.AllFactionsListForReading.Contains(owner))
+            if (Scribe.mode == LoadSaveMode.Saving && owner != null && !Find.FactionManager.AllFactionsListForReading.Contains(owner))
                 owner = null;
             // References are saved after the check above so a vanished faction is never written or
             // looked up as a reference.

@@ -149,7 +149,9 @@ public class GameComponent_SolvitroRunaways : GameComponent
                     // Castes hears of him on the next tick, once his arrival
                     // has settled.
                     Siblings.CastesNotifyJoinedNextTick(r.pawn, Siblings.ReasonRunawayReturned);
-                    // The pawn is left pinned here; only Drop releases pins.
+                    // The pin this component placed is released, as in Drop.
+                    if (r.pinnedByUs)
+                        Find.WorldPawns.ForcefullyKeptPawns.Remove(r.pawn);
                     records.RemoveAt(i);
                     break;
                 case DeliveryResult.Retry:
