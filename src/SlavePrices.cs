@@ -42,8 +42,8 @@ public static class SlavePrices
     {
         // Cheaper trader price types still lower the cap; dearer ones are clamped to Normal so
         // they cannot raise it.
-        float num = Mathf.Min(priceFactorBuy_TraderPriceType, PriceType.Normal.PriceMultiplier());
-        float cap = TradeUtility.GetPricePlayerBuy(pawn, num, slaveBuyFactor, BestNegotiatorGain(priceGain_PlayerNegotiator), priceGain_Settlement) * CapShareOfSlaveBuyPrice;
+        float priceFactorBuy = Mathf.Min(priceFactorBuy_TraderPriceType, PriceType.Normal.PriceMultiplier());
+        float cap = TradeUtility.GetPricePlayerBuy(pawn, priceFactorBuy, slaveBuyFactor, BestNegotiatorGain(priceGain_PlayerNegotiator), priceGain_Settlement) * CapShareOfSlaveBuyPrice;
         // Small prices keep their fraction; for example a cap of 42.7 stays 42.7 but 150.8 becomes
         // 150.
         if (cap > RoundAbove)
@@ -97,36 +97,36 @@ public static class Patch_SlavePrices
             }
             // A factor that no longer equals vanilla was set by something else and is kept; if
             // both were changed the prices are left alone.
-            bool flag = SlavePrices.IsVanilla(___priceFactorBuy_JoinAs);
-            bool flag2 = SlavePrices.IsVanilla(___priceFactorSell_HumanPawn);
-            if (!flag && !flag2)
+            bool buyIsVanilla = SlavePrices.IsVanilla(___priceFactorBuy_JoinAs);
+            bool sellIsVanilla = SlavePrices.IsVanilla(___priceFactorSell_HumanPawn);
+            if (!buyIsVanilla && !sellIsVanilla)
             {
                 return;
             }
-            float num = (flag ? settings.slaveBuyFactor : ___priceFactorBuy_JoinAs);
-            float num2 = (flag2 ? settings.slaveSellFactor : ___priceFactorSell_HumanPawn);
+            float buyFactor = buyIsVanilla ? settings.slaveBuyFactor : ___priceFactorBuy_JoinAs;
+            float sellFactor = sellIsVanilla ? settings.slaveSellFactor : ___priceFactorSell_HumanPawn;
             TradeCurrency tradeCurrency = TradeSession.TradeCurrency;
-            float pricePlayerBuy = TradeUtility.GetPricePlayerBuy(pawn, ___priceFactorBuy_TraderPriceType, num, ___priceGain_PlayerNegotiator, ___priceGain_Settlement);
-            float pricePlayerSell = TradeUtility.GetPricePlayerSell(pawn, ___priceFactorSell_TraderPriceType, num2, ___priceGain_PlayerNegotiator, ___priceGain_Settlement, ___priceGain_DrugBonus, ___priceGain_AnimalProduceBonus, tradeCurrency);
+            float pricePlayerBuy = TradeUtility.GetPricePlayerBuy(pawn, ___priceFactorBuy_TraderPriceType, buyFactor, ___priceGain_PlayerNegotiator, ___priceGain_Settlement);
+            float pricePlayerSell = TradeUtility.GetPricePlayerSell(pawn, ___priceFactorSell_TraderPriceType, sellFactor, ___priceGain_PlayerNegotiator, ___priceGain_Settlement, ___priceGain_DrugBonus, ___priceGain_AnimalProduceBonus, tradeCurrency);
             // Selling must never pay more than buying back, or one trade cycle would yield profit.
             if (pricePlayerSell >= pricePlayerBuy)
             {
                 pricePlayerSell = pricePlayerBuy;
             }
-            if (flag2 && tradeCurrency == TradeCurrency.Silver)
+            if (sellIsVanilla && tradeCurrency == TradeCurrency.Silver)
             {
-                float num3 = SlavePrices.SellCap(pawn, ___priceFactorBuy_TraderPriceType, ___priceGain_PlayerNegotiator, ___priceGain_Settlement, settings.slaveBuyFactor);
+                float cap = SlavePrices.SellCap(pawn, ___priceFactorBuy_TraderPriceType, ___priceGain_PlayerNegotiator, ___priceGain_Settlement, settings.slaveBuyFactor);
                 if (SlavePrices.BuyAtOrAboveVanilla(settings.slaveBuyFactor))
                 {
                     // never cap below the vanilla sell price
-                    num3 = Mathf.Max(num3, TradeUtility.GetPricePlayerSell(pawn, ___priceFactorSell_TraderPriceType, SlavePrices.VanillaFactor, ___priceGain_PlayerNegotiator, ___priceGain_Settlement, ___priceGain_DrugBonus, ___priceGain_AnimalProduceBonus, tradeCurrency));
+                    cap = Mathf.Max(cap, TradeUtility.GetPricePlayerSell(pawn, ___priceFactorSell_TraderPriceType, SlavePrices.VanillaFactor, ___priceGain_PlayerNegotiator, ___priceGain_Settlement, ___priceGain_DrugBonus, ___priceGain_AnimalProduceBonus, tradeCurrency));
                 }
-                pricePlayerSell = Mathf.Min(pricePlayerSell, num3);
+                pricePlayerSell = Mathf.Min(pricePlayerSell, cap);
             }
             // The factors are written back only after both prices are computed, so an exception
             // leaves every field at vanilla.
-            ___priceFactorBuy_JoinAs = num;
-            ___priceFactorSell_HumanPawn = num2;
+            ___priceFactorBuy_JoinAs = buyFactor;
+            ___priceFactorSell_HumanPawn = sellFactor;
             ___pricePlayerBuy = pricePlayerBuy;
             ___pricePlayerSell = pricePlayerSell;
         }
