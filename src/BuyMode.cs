@@ -41,7 +41,7 @@ public static class BuyMode
 		get
 		{
 			// The mod list is checked once and the answer kept for the session.
-			standsDown ??= Compat.IsActive("Rhajiit.tradepurchasemode");
+			standsDown ??= Compat.IsActive(Compat.TradeAsSlaveOrColonist);
 			return standsDown.Value;
 		}
 	}
@@ -323,7 +323,7 @@ public static class BuyMode
 		// Cleared first so a pawn generated again does not keep an earlier waiting mark.
 		awaitingTradeLord.Remove(pawn);
 		PrinoLorSettings settings = PrinoLorMod.Settings;
-		if (settings == null || settings.defaultPurchaseMode == 0 || !Available)
+		if (settings == null || settings.defaultPurchaseMode == PrinoLorSettings.PurchaseVanilla || !Available)
 		{
 			return;
 		}
@@ -335,14 +335,14 @@ public static class BuyMode
 		{
 			return;
 		}
-		// Mode 1 makes every pawn join as a slave; mode 2 makes recruitable ones join as
-		// colonists; 0 leaves the game's choice.
-		if (settings.defaultPurchaseMode == 1)
+		// Always slave makes every pawn join as a slave; always colonist makes recruitable ones
+		// join as colonists; vanilla leaves the game's choice.
+		if (settings.defaultPurchaseMode == PrinoLorSettings.PurchaseAlwaysSlave)
 		{
 			pawn.guest.joinStatus = JoinStatus.JoinAsSlave;
 			return;
 		}
-		if (settings.defaultPurchaseMode == 2)
+		if (settings.defaultPurchaseMode == PrinoLorSettings.PurchaseAlwaysColonist)
 		{
 			if (pawn.guest.Recruitable)
 			{
@@ -363,7 +363,7 @@ public static class BuyMode
 			return;
 		}
 		PrinoLorSettings settings = PrinoLorMod.Settings;
-		bool asColonist = settings != null && settings.defaultPurchaseMode == 2 && Available;
+		bool asColonist = settings != null && settings.defaultPurchaseMode == PrinoLorSettings.PurchaseAlwaysColonist && Available;
 		foreach (Pawn pawn in lord.ownedPawns)
 		{
 			// Only pawns marked in ApplyDefaultPurchaseMode are touched, and each mark is used up

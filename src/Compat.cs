@@ -38,7 +38,7 @@ public static class Compat
 				applied++;
 			}
 		}
-		if (IsActive("Orion.Hospitality"))
+		if (IsActive(TraderBuyers.HospitalityPackageId))
 		{
 			MethodInfo valid = AccessTools.Method("Hospitality.Utilities.SpawnGroupUtility:ValidGuest");
 			if (valid != null && TryPatch(harmony, valid, null, new HarmonyMethod(typeof(Compat), nameof(NotPendingPostfix)), null, "Hospitality"))

@@ -62,7 +62,7 @@ public static class Patch_TraderSlaveBrand
 	/// </summary>
 	private static bool IsSlaveStock(Pawn pawn, TraderKindDef trader)
 	{
-		if (trader != null && trader.defName == "RD_PawnTrader")
+		if (BuyMode.TraderExcluded(trader))
 		{
 			return false;
 		}

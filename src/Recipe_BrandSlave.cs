@@ -39,7 +39,7 @@ public class Recipe_BrandSlave : Recipe_AddHediff
 		// The base call has added the hediff by now, so the brand component can be found and given
 		// the player as owner.
 		pawn.BrandOf()?.SetOwner(Faction.OfPlayer);
-		pawn.AddFreshBurn(10f);
+		pawn.AddFreshBurn(BrandUtility.FreshBurnSeverity);
 		if (billDoer != null)
 		{
 			Messages.Message("PrinoLor_BrandedMessage".Translate(billDoer.Named("DOCTOR"), pawn.Named("PAWN")), pawn, MessageTypeDefOf.NeutralEvent);

@@ -47,7 +47,7 @@ public class Recipe_RebrandSlave : Recipe_Surgery
 		}
 		// The existing brand is reused and only its owner changes; no hediff is added or removed.
 		brand.SetOwner(Faction.OfPlayer);
-		pawn.AddFreshBurn(10f);
+		pawn.AddFreshBurn(BrandUtility.FreshBurnSeverity);
 		if (billDoer != null)
 		{
 			Messages.Message("PrinoLor_RebrandedMessage".Translate(billDoer.Named("DOCTOR"), pawn.Named("PAWN")), pawn, MessageTypeDefOf.NeutralEvent);

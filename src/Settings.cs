@@ -345,7 +345,7 @@ namespace PrinoLor
             }
 
             Checkbox(list, "PrinoLor_SettingBuyMode".Translate(), ref s.buyModeEnabled, nameof(s.buyModeEnabled), "PrinoLor_SettingBuyModeTip".Translate());
-            if (Compat.IsActive("Rhajiit.tradepurchasemode"))
+            if (Compat.IsActive(Compat.TradeAsSlaveOrColonist))
                 list.Label("PrinoLor_SettingBuyModeStandsDown".Translate());
 
             Heading(list, "PrinoLor_SettingPurchaseMode".Translate(), nameof(s.defaultPurchaseMode));

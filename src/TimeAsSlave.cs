@@ -33,11 +33,11 @@ public class GameComponent_TimeAsSlave : GameComponent
 
     public override void GameComponentTick()
     {
-        // Counts only every 250th tick and adds 250, so totals advance in steps of 250 ticks. This
-        // must match TimeAsSlave.CountInterval.
-        if (Find.TickManager.TicksGame % 250 == 0 && ModsConfig.IdeologyActive)
+        // Counts only every CountInterval ticks and adds CountInterval, so totals advance in steps
+        // of 250 ticks.
+        if (Find.TickManager.TicksGame % TimeAsSlave.CountInterval == 0 && ModsConfig.IdeologyActive)
         {
-            Count(250);
+            Count(TimeAsSlave.CountInterval);
         }
     }
 
